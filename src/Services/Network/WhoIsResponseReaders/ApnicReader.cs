@@ -1,0 +1,20 @@
+namespace Draridex.AlsaliaDownloader.Services.Network.WhoIsResponseReaders
+{
+    internal class ApnicReader : BaseReader
+    {
+        #region Overridden Members
+
+        /// <summary>
+        /// Comment marker for this registry's whois replies.
+        /// </summary>
+        protected override string Comment
+        {
+            get
+            {
+                return "%";
+            }
+        }
+
+        #endregion
+    }
+}
