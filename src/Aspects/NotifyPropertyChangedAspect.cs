@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Draridex.AlsaliaDownloader.Exceptions;
 using PostSharp.Extensibility;
 using PostSharp.Laos;
 

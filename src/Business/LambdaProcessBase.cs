@@ -41,8 +41,14 @@ namespace Draridex.AlsaliaDownloader.Business
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void Pause()
         {
-            // Nothing here resets the flag, so a pause request stays set for this instance.
+            // The flag stays set until Resume clears it.
             this.paused = true;
+        }
+
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        public void Resume()
+        {
+            this.paused = false;
         }
 
         public bool CanBePaused { get; set; }

@@ -24,7 +24,7 @@ namespace Draridex.AlsaliaDownloader.Business
     /// lock on the instance. Equality and hash use Id only, matching any IPage with the same Id.
     /// </summary>
     [Serializable]
-    [NotifyPropertyChanged(true, null)]
+    [Bindable]
     public class Page : ISerializable, IPage
     {
         private readonly ITransientStorage transientStorage;

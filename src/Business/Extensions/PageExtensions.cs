@@ -1,5 +1,4 @@
 using Draridex.AlsaliaDownloader.Business;
-using Draridex.AlsaliaDownloader.Business.CompressedFileAccessor;
 
 namespace Draridex.AlsaliaDownloader.Business.Extensions
 {

@@ -132,7 +132,17 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
                 progressListener.SetComplete();
             };
 
-            process.Failed += (s, e) => onFailure(e.Reason);
+            process.Failed += (s, e) =>
+            {
+                // Flags the failure and ends the poller, as the action overload does.
+                lock (actionEvent)
+                {
+                    failure = true;
+                    actionEvent.Set();
+                }
+
+                onFailure(e.Reason);
+            };
 
             // Pause requests are forwarded even when CanBePaused is false; only SetPausable
             // depends on it.
@@ -168,7 +178,16 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
                 
                 progressListener.SetComplete();
             };
-            process.Failed += (s, e) => onFailure(e.Reason);
+            process.Failed += (s, e) =>
+            {
+                lock (actionEvent)
+                {
+                    failure = true;
+                    actionEvent.Set();
+                }
+
+                onFailure(e.Reason);
+            };
 
             progressListener.PauseRequest += (s, e) => process.Pause();
 

@@ -210,10 +210,10 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
                 this.StartWork();
                 AsyncExecutor.Execute(process,
                                       progressListener,
-                                      progress: progress,
-                                      maximizer: () => 1,
-                                      complete: this.OnCheckBookComplete,
-                                      failure: this.OnCheckBookFailure);
+                                      progressProber: progress,
+                                      maximumProber: () => 1,
+                                      onSuccess: this.OnCheckBookComplete,
+                                      onFailure: this.OnCheckBookFailure);
             }
         }
 
@@ -284,10 +284,10 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
 
             AsyncExecutor.Execute(process,
                                   progressListener,
-                                  maximizer: maximizer,
-                                  progress: progress,
-                                  complete: complete,
-                                  failure: failure);
+                                  maximumProber: maximizer,
+                                  progressProber: progress,
+                                  onSuccess: complete,
+                                  onFailure: failure);
         }
 
         private DownloadHint GetHintForReason(DownloadHintEventArgs e)
@@ -363,9 +363,10 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
 
             AsyncExecutor.Execute(pdfProcess,
                                   listener,
-                                  maximizer: progress,
-                                  complete: r => this.OnSaveEntireBookAsPdfCompleted(r, destination),
-                                  failure: ex => this.SaveEntireBookAsPdfFailure(ex, destination));
+                                  progressProber: null,
+                                  maximumProber: progress,
+                                  onSuccess: r => this.OnSaveEntireBookAsPdfCompleted(r, destination),
+                                  onFailure: ex => this.SaveEntireBookAsPdfFailure(ex, destination));
             this.StartWork();
         }
 

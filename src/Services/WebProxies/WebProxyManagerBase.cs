@@ -14,7 +14,7 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies {
         private XDocument document;
         protected List<WebProxyImpl> webProxies;
 
-        [NotifyPropertyChanged]
+        [Bindable]
         protected class WebProxyImpl : IWebProxy {
             public string Address {
                 get; set;

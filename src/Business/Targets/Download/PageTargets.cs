@@ -38,7 +38,7 @@ namespace Draridex.AlsaliaDownloader.Business.Targets.Download
             foreach (IPage page in this.pages().ToArray())
             {
                 // Pages with no state that are not yet discovered always get a signature request.
-                if (page.State == PageState.None && !page.IsDiscovered())
+                if (page.State == PageState.Created && !page.IsDiscovered())
                 {
                     yield return new PageSignature(this.taskId, this.book, page, this.onComplete);
                 }
@@ -47,7 +47,7 @@ namespace Draridex.AlsaliaDownloader.Business.Targets.Download
                 // signature here only when the discovered algorithm is Enabled.
                 if (this.required(page, this.taskId))
                 {
-                    if (page.State == PageState.None)
+                    if (page.State == PageState.Created)
                     {
                         if (this.algorithm == DownloadDiscoveredAlgorithm.Enabled)
                         {

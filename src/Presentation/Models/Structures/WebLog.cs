@@ -1,4 +1,3 @@
-using Draridex.ForDesignTime.Viewing;
 
 namespace Draridex.AlsaliaDownloader.Presentation.Models.Structures
 {
