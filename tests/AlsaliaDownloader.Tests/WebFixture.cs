@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Xml.Linq;
+using Draridex.AlsaliaDownloader.Business;
+using Draridex.AlsaliaDownloader.Business.Configurations;
+using Draridex.AlsaliaDownloader.Presentation.Models;
+using Draridex.AlsaliaDownloader.Services;
+using Draridex.AlsaliaDownloader.Services.WebProxies;
+using Xunit;
+
+namespace Draridex.AlsaliaDownloader.Tests
+{
+    [CollectionDefinition("web")]
+    public class WebCollection : ICollectionFixture<WebFixture>
+    {
+    }
+
+    /// <summary>
+    /// The web stand-in on loopback ports, and the program's download chain over it as the main
+    /// window's model builds it.
+    /// </summary>
+    public class WebFixture : IDisposable
+    {
+        public const int FirstPort = 18100;
+        public const int Ports = 100;
+
+        public WebFixture()
+        {
+            this.Server = new WebServer.WebServer(FirstPort, Ports);
+            this.Server.Start(false);
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", FirstPort);
+        }
+
+        public WebServer.WebServer Server { get; private set; }
+
+        public void Dispose()
+        {
+            this.Server.Stop();
+        }
+
+        /// <summary>
+        /// A folder with an empty config.xml and a WebProxies.xml listing the stand-in's ports,
+        /// the first half in Poland and the second in Germany.
+        /// </summary>
+        public static string NewFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "alsalia-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "config.xml"), "<Configuration />");
+            new XDocument(new XElement("WebProxies", Enumerable.Range(FirstPort + 1, Ports - 1).Select(port =>
+                new XElement("WebProxy",
+                    new XElement("Address", "127.0.0.1"),
+                    new XElement("Port", port),
+                    new XElement("Location", port < FirstPort + (Ports / 2) ? "PL" : "DE")))))
+                .Save(Path.Combine(folder, "WebProxies.xml"));
+            return folder;
+        }
+
+        public static Configuration NewConfiguration(string folder)
+        {
+            return Configuration.From(new XmlConfigurationRepository(Path.Combine(folder, "config.xml")));
+        }
+
+        public static DefaultWebProxyManager NewManager(string folder)
+        {
+            return new DefaultWebProxyManager(Path.Combine(folder, "WebProxies.xml"))
+            {
+                ConnectivityConfiguration = NewConfiguration(folder)
+            };
+        }
+
+        /// <summary>
+        /// Eight downloaders over one proxy manager, as the main window's model makes them.
+        /// </summary>
+        public static WithProxyWebDownloader[] NewDownloaders(DefaultWebProxyManager manager)
+        {
+            var tester = new DefaultWebProxyTester();
+            return Enumerable.Range(0, 8).Select(x => new WithProxyWebDownloader(manager, tester)).ToArray();
+        }
+
+        /// <summary>
+        /// Runs the process through AsyncExecutor and waits for its end; gives the failure, if any.
+        /// </summary>
+        public static Exception Run(IProcess process, Func<double> progress, Func<double> maximum, bool pauseAtOnce = false)
+        {
+            var done = new ManualResetEvent(false);
+            Exception failure = null;
+            var listener = new Listener { PauseAtOnce = pauseAtOnce };
+            AsyncExecutor.Execute(process, listener, progress, maximum, () => done.Set(), x => { failure = x; done.Set(); });
+            Assert.True(done.WaitOne(TimeSpan.FromMinutes(2)), "The process did not end.");
+            return failure;
+        }
+
+        private class Listener : IProgressListener
+        {
+            public event EventHandler PauseRequest;
+
+            public bool PauseAtOnce { get; set; }
+
+            public void SetProgress(double progress)
+            {
+            }
+
+            public void SetProgressLimits(double min, double max)
+            {
+            }
+
+            public void SetPausable()
+            {
+                if (this.PauseAtOnce)
+                {
+                    this.PauseRequest(this, EventArgs.Empty);
+                }
+            }
+
+            public void SetComplete()
+            {
+            }
+        }
+    }
+}
