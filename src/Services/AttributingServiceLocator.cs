@@ -34,7 +34,7 @@ namespace Draridex.AlsaliaDownloader.Services
 
         public string[] GetAvailableServiceImplementations(Type contractType)
         {
-            var notifications = from type in this.GetType().Assembly.GetTypes()
+            var notifications = from type in this.GetLoadableTypes()
                                 where
                                     type.IsDefined(typeof (ServiceAttribute), false)
                                 from serviceAttribute in type.GetCustomAttributes(typeof(ServiceAttribute), false).OfType<ServiceAttribute>()
@@ -43,6 +43,21 @@ namespace Draridex.AlsaliaDownloader.Services
                                 select type.FullName;
 
             return notifications.ToArray();
+        }
+
+        /// <summary>
+        /// Leaves out the types that cannot be loaded, as those built on WPF where it is missing.
+        /// </summary>
+        private Type[] GetLoadableTypes()
+        {
+            try
+            {
+                return this.GetType().Assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException exception)
+            {
+                return exception.Types.Where(type => type != null).ToArray();
+            }
         }
 
         public object Instantiate(string serviceImplementation)
