@@ -346,6 +346,12 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
     }
 
 
+    private void OnCanSaveAs(object sender, CanExecuteRoutedEventArgs e)
+    {
+      // Saving progress needs a book.
+      e.CanExecute = this.model != null && this.model.CurrentBook != null && !this.model.IsWorking();
+    }
+
     private void OnSaveAs(object sender, ExecutedRoutedEventArgs e)
     {
       this.model.SaveProgressAs(this);

@@ -4,7 +4,7 @@ using System.Windows.Data;
 using System.Windows.Media;
 using Draridex.AlsaliaDownloader.Presentation.Models.Structures;
 
-namespace Draridex.AlsaliaDownloader.Presentation.Views.Converters
+namespace Draridex.AlsaliaDownloader.Presentation.Converters
 {
     public class WebLogImportanceToBrush
         : IValueConverter
