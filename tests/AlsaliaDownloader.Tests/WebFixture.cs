@@ -6,6 +6,8 @@ using System.Threading;
 using System.Xml.Linq;
 using Draridex.AlsaliaDownloader.Business;
 using Draridex.AlsaliaDownloader.Business.Configurations;
+using Draridex.AlsaliaDownloader.Infrastructure;
+using Draridex.AlsaliaDownloader.Presentation.Models.Structures;
 using Draridex.AlsaliaDownloader.Presentation.Models;
 using Draridex.AlsaliaDownloader.Services;
 using Draridex.AlsaliaDownloader.Services.WebProxies;
@@ -92,6 +94,44 @@ namespace Draridex.AlsaliaDownloader.Tests
             AsyncExecutor.Execute(process, listener, progress, maximum, () => done.Set(), x => { failure = x; done.Set(); });
             Assert.True(done.WaitOne(TimeSpan.FromMinutes(2)), "The process did not end.");
             return failure;
+        }
+
+        /// <summary>
+        /// Runs a process with a result through AsyncExecutor, which follows its own progress.
+        /// </summary>
+        public static Exception Run<T>(IProcess<T> process, Func<double> maximum)
+        {
+            var done = new ManualResetEvent(false);
+            Exception failure = null;
+            AsyncExecutor.Execute(process, new Listener(), null, maximum, x => done.Set(), x => { failure = x; done.Set(); });
+            Assert.True(done.WaitOne(TimeSpan.FromMinutes(2)), "The process did not end.");
+            return failure;
+        }
+
+        public static Book Check(IWebDownloader[] downloaders, Configuration configuration, string code, string location)
+        {
+            var book = Book.FromCode(new MemoryTransientStorage(), code);
+            var specification = new DownloadSpecification();
+            if (location != null)
+            {
+                specification.AddLocation(location);
+            }
+
+            var process = new DownloaderService(downloaders).Download(specification, book.Targets.GetMetadataDownloadTargets(configuration));
+            Assert.Null(Run(process, () => book.GetPages().Any() ? 1 : 0, () => 1));
+            return book;
+        }
+
+        public static void Download(IWebDownloader[] downloaders, Book book, IDownloadable targets, JobConfiguration job, Func<double> progress)
+        {
+            var specification = new DownloadSpecification();
+            if (!String.IsNullOrEmpty(job.DownloadLocation))
+            {
+                specification.AddLocation(job.DownloadLocation);
+            }
+
+            var process = new DownloaderService(downloaders).Download(specification, targets);
+            Assert.Null(Run(process, progress, () => book.Informations.GetTotalNumberOfDownloadablePages()));
         }
 
         private class Listener : IProgressListener
