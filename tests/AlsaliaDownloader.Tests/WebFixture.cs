@@ -32,7 +32,7 @@ namespace Draridex.AlsaliaDownloader.Tests
         public WebFixture()
         {
             this.Server = new WebServer.WebServer(FirstPort, Ports);
-            this.Server.Start(false);
+            this.Server.Start(true);
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", FirstPort);
         }
 
