@@ -215,8 +215,8 @@ namespace Draridex.AlsaliaDownloader.Business
 
         /// <summary>
         /// Every page of the reply is discovered and signed unless it has a signature; pages the
-        /// book did not list are added where the reply puts them. The asked page becomes missing
-        /// when the reply gives it no image source.
+        /// book did not list are added where the reply puts them. The asked page, unless it is
+        /// already signed or downloaded, becomes missing when the reply gives it no image source.
         /// </summary>
         private Boolean OnPageSignatureComplete(PageSignature element, String pageId, Byte[] data)
         {
@@ -278,7 +278,7 @@ namespace Draridex.AlsaliaDownloader.Business
                 if ((askedIndex >= 0) && ((asked == null) || (GetSignature(asked) == null)))
                 {
                     var askedPage = this.pages[askedIndex];
-                    if (askedPage.State != PageState.Missing)
+                    if ((askedPage.State != PageState.Missing) && (askedPage.State != PageState.Downloaded) && !askedPage.HasSignature())
                     {
                         this.pages[askedIndex] = new MissingPage(askedPage.Id, askedPage.Title, askedPage.Flags);
                         changed = true;

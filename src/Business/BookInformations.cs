@@ -76,7 +76,9 @@ namespace Draridex.AlsaliaDownloader.Business
 
         private static bool IsDownloadable(IPage page)
         {
-            return page.State != PageState.Missing;
+            // A page that a reply listed without a source is only asked for again when the
+            // download settings say so; until it is signed it counts like a missing page.
+            return (page.State != PageState.Missing) && !((page.State == PageState.Created) && page.IsDiscovered());
         }
     }
 }
