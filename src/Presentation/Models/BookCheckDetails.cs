@@ -21,7 +21,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
             
             // Keeps cultures with a two-letter language name and builds a RegionInfo from each
             // name.
-            var cultures = CultureInfo.GetCultures(CultureTypes.SpecificCultures | CultureTypes.InstalledWin32Cultures).Where(culture => culture.TwoLetterISOLanguageName.Length == 2).Select(culture => new RegionInfo(culture.Name));
+            var cultures = CultureInfo.GetCultures(CultureTypes.SpecificCultures).Where(culture => culture.TwoLetterISOLanguageName.Length == 2).Select(culture => new RegionInfo(culture.Name));
             
             this.ChosenLocation = this.configuration.DownloadLocation;
             this.AvailableLocations = new ObservableCollection<LocationOption>();

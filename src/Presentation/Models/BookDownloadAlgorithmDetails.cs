@@ -30,7 +30,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
 
 			// Only cultures with a two-letter language code are used. Several cultures can yield
 			// the same RegionInfo.
-			IEnumerable<RegionInfo> availableRegions = CultureInfo.GetCultures(CultureTypes.SpecificCultures | CultureTypes.InstalledWin32Cultures)
+			IEnumerable<RegionInfo> availableRegions = CultureInfo.GetCultures(CultureTypes.SpecificCultures)
 				.Where(culture => culture.TwoLetterISOLanguageName.Length == 2)
 				.Select(culture => new RegionInfo(culture.Name));
 			this.ChosenLocation = this.configuration.DownloadLocation;
