@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using Draridex.AlsaliaDownloader.Business.Extensions;
 using Draridex.AlsaliaDownloader.Business.Structures;
 using Draridex.AlsaliaDownloader.Business.Targets.Download;
+using Draridex.AlsaliaDownloader.Aspects;
 using Draridex.AlsaliaDownloader.Extensions;
 using Draridex.AlsaliaDownloader.Infrastructure;
 using Newtonsoft.Json;
@@ -21,6 +22,8 @@ namespace Draridex.AlsaliaDownloader.Business
     /// are handed back to it, and fill it. Synchronized members lock on the instance.
     /// </summary>
     [Serializable]
+    [Bindable]
+    [PropertyChanged.AddINotifyPropertyChangedInterface]
     public class Book
     {
         private const String BookScriptCall = "_OC_Run(";
@@ -99,6 +102,7 @@ namespace Draridex.AlsaliaDownloader.Business
             }
         }
 
+        [PropertyChanged.SuppressPropertyChangedWarnings]
         protected virtual void OnNumberOfPagesChanged()
         {
             if (this.NumberOfPagesChanged != null)

@@ -25,6 +25,7 @@ namespace Draridex.AlsaliaDownloader.Business
     /// </summary>
     [Serializable]
     [Bindable]
+    [PropertyChanged.AddINotifyPropertyChangedInterface]
     public class Page : ISerializable, IPage
     {
         private readonly ITransientStorage transientStorage;

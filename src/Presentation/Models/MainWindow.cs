@@ -21,6 +21,7 @@ using System.Windows.Threading;
 namespace Draridex.AlsaliaDownloader.Presentation.Models
 {
     [NotifyPropertyChangedAspect]
+    [PropertyChanged.AddINotifyPropertyChangedInterface]
     internal class MainWindow : IModel, IWorkAware
     {
         #region Enumerations

@@ -17,6 +17,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
     /// the manager; Persist saves the settings and merges the copy back.
     /// </summary>
     [NotifyPropertyChangedAspect]
+    [PropertyChanged.AddINotifyPropertyChangedInterface]
     internal class Options : IModel, IWorkAware
     {
         #region Fields

@@ -15,6 +15,7 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies {
         protected List<WebProxyImpl> webProxies;
 
         [Bindable]
+        [PropertyChanged.AddINotifyPropertyChangedInterface]
         protected class WebProxyImpl : IWebProxy {
             public string Address {
                 get; set;
