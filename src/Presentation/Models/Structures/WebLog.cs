@@ -1,4 +1,3 @@
-
 namespace Draridex.AlsaliaDownloader.Presentation.Models.Structures
 {
     /// <summary>
