@@ -342,7 +342,9 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
       this.model.OpenProgress(this);
       // After a saved job is opened, the code box shows its book code so later commands that read
       // the box use it.
-      this.bookCode.Text = this.model.CurrentBook.Code;
+      if(this.model.CurrentBook != null) {
+        this.bookCode.Text = this.model.CurrentBook.Code;
+      }
     }
 
 
