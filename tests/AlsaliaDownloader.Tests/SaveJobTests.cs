@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Draridex.AlsaliaDownloader.Business;
 using Draridex.AlsaliaDownloader.Business.Configurations;
@@ -87,7 +88,7 @@ namespace Draridex.AlsaliaDownloader.Tests
             var job = new JobConfiguration(this.configuration) { BookCode = "B1", UsedResolution = 40 };
             WebFixture.Download(this.downloaders, book, book.Targets.GetPageTargets(job, first), job, () => book.Informations.GetNumberOfDownloadedPages(first));
 
-            var formatter = new BinaryFormatter();
+            var formatter = new BinaryFormatter { Binder = new BookSerializationBinder() };
             var stream = new MemoryStream();
             formatter.Serialize(stream, book);
             stream.Position = 0;
@@ -106,6 +107,11 @@ namespace Draridex.AlsaliaDownloader.Tests
             Assert.True(changes > 0);
             Assert.True(reopened.Informations.IsCompleted());
             Assert.Equal(PageState.Missing, reopened.GetPages()[4].State);
+
+            stream = new MemoryStream();
+            formatter.Serialize(stream, new System.Collections.Hashtable { { "B1", book.Title } });
+            stream.Position = 0;
+            Assert.Throws<SerializationException>(() => formatter.Deserialize(stream));
         }
 
         /// <summary>

@@ -46,6 +46,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
         private IEventLogger eventLogger;
         private IWebDownloader[] webDownloaders;
         private Configuration configuration;
+        private readonly object configurationLock = new object();
 
         private IList<JobConfiguration> configurations = new List<JobConfiguration>();
 
@@ -123,7 +124,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
 
             ServiceFacade.ConfigurationProvider.ConfigurationChanged += (s, e) =>
             {
-                lock (this.configuration)
+                lock (this.configurationLock)
                 {
                     this.configuration = ServiceFacade.ConfigurationProvider.GetConfiguration();
                 }
@@ -188,7 +189,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
 
         public void CheckBook(string bookCode, IProgressListener progressListener)
         {
-            lock (this.configuration)
+            lock (this.configurationLock)
             {
                 new XmlConfigurationRepository(Path.Combine(Path.GetDirectoryName(this.GetType().Assembly.Location), "config.xml"));
                 var downloader = new DownloaderService(this.webDownloaders);
@@ -678,7 +679,9 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
                 return;
             }
 
-            var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            // The binder refuses any type that is not part of a saved book, so a file from elsewhere
+            // cannot make other objects.
+            var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { Binder = new BookSerializationBinder() };
 
             lock (this)
             {
