@@ -22,13 +22,16 @@ namespace Draridex.AlsaliaDownloader.Extensions
         public static IEnumerable<T> Randomize<T>(this IEnumerable<T> data) where T : class
         {
             var list = data.ToArray();
+            var remaining = list.ToList();
             var returned = Enumerable.Empty<T>();
 
-            // Yields items in random order, one pick at a time from the items not yet returned.
+            // Yields items in random order, one pick at a time from the items not yet returned; an
+            // item given more than once is yielded as often.
             while (list.Length > returned.Count())
             {
                 var position = random.Next(list.Length - returned.Count());
-                var result = list.Except(returned).ElementAt(position);
+                var result = remaining[position];
+                remaining.RemoveAt(position);
 
                 returned = returned.Concat(new[] { result }).ToArray();
 

@@ -278,7 +278,7 @@ namespace Draridex.AlsaliaDownloader.Services
                 specification.AddLocation(location);
             }
 
-            webCookies[webDownloader] = Wrap(webDownloader, specification, function);
+            webCookies[webDownloader] = Wrap(webDownloader, specification, function) ?? WebCookie.None;
         }
 
         private byte[] DownloadFromUrl(
@@ -314,7 +314,7 @@ namespace Draridex.AlsaliaDownloader.Services
 
         /// <summary>
         /// Makes at most 4 attempts; after the fourth failure returns default(T), which is null for
-        /// byte[] and WebCookie.
+        /// byte[] and WebCookie. ChangeWebCookie stores a null cookie as WebCookie.None.
         /// </summary>
         private T Wrap<T>(
             IWebDownloader webDownloader, 

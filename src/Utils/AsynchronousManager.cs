@@ -68,11 +68,14 @@ namespace Draridex.AlsaliaDownloader.Utils
                 var performed = 0;
                 var awaiter = 0;
                 var overallWaiting = 0;
-                while (iterator.MoveNext())
+                var iterating = true;
+                // Once the iterator has ended, steps go on while the context still has work, so
+                // what callbacks queue during the last step runs too.
+                while ((iterating = iterating && iterator.MoveNext()) || context.HasWork())
                 {
                     // The yielded value is how many more completions to wait for before the next
                     // step.
-                    var delay = iterator.Current;
+                    var delay = iterating ? iterator.Current : 0;
                     while (true)
                     {
                         // A slot is taken before dequeuing. Every path gives it back: on break, on
@@ -111,6 +114,11 @@ namespace Draridex.AlsaliaDownloader.Utils
                                 {
                                     item.Callback();
                                 }
+                                catch (Exception)
+                                {
+                                    // A failing callback counts as completed; its exception must
+                                    // not end the process.
+                                }
                                 finally
                                 {
                                     // The finally block runs even if the callback throws, so
@@ -129,8 +137,8 @@ namespace Draridex.AlsaliaDownloader.Utils
                         }
                     }
                     // Thresholds accumulate. Yields of 2 then 3 wait for 2, then 5 completions in
-                    // total.
-                    awaiter += delay;
+                    // total. After the iterator has ended, a step waits for every started item.
+                    awaiter = iterating ? awaiter + delay : overallWaiting;
                     while (true)
                     {
                         // Polls every 100 ms. Break also ends this wait.
@@ -142,8 +150,8 @@ namespace Draridex.AlsaliaDownloader.Utils
                     }
                 }
 
-                // Reached only when the iterator finishes. It waits until every dispatched item
-                // has completed.
+                // Reached when the iterator has finished and the context has no work left, or is
+                // broken. It waits until every dispatched item has completed.
                 while (true)
                 {
                     Thread.Sleep(100);
@@ -255,6 +263,15 @@ namespace Draridex.AlsaliaDownloader.Utils
         public bool IsBroken()
         {
             return isBroken;
+        }
+
+        /// <summary>
+        /// True while an unbroken context has items queued or running.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        public bool HasWork()
+        {
+            return !isBroken && (ongoing.Count > 0 || actions.Count > 0);
         }
     }
 
