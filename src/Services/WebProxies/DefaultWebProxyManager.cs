@@ -177,8 +177,8 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies
             Func<WebProxyImpl, bool> locationCheckedFilter = x => string.IsNullOrEmpty(x.Location) || this.MeetsSpecificationRequirements(specification, x);
             WebProxyImpl webProxyImpl;
 
-            // Each round returns, breaks, sleeps, or adds the pick to checkedProxies, which
-            // shrinks the candidate set. With waitForOne the sleep can repeat for as long as every
+            // Each round returns, breaks, waits, or adds the pick to checkedProxies, which
+            // shrinks the candidate set. With waitForOne the wait can repeat for as long as every
             // candidate is resting or suppressed.
             while (true)
             {
@@ -208,12 +208,12 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies
                     })
                                                .Random();
 
-                // hmm ... this might happen often, sleep a little bit to avoid a forever loop telling that the user needs more proxies.
+                // hmm ... this might happen often, wait a little bit to avoid a forever loop telling that the user needs more proxies.
                 if (webProxyImpl == null && waitForOne)
                 {
-                    // The caller holds this instance's lock during the sleep, so its other
-                    // synchronized members block meanwhile.
-                    Thread.Sleep(1000);
+                    // The caller holds this instance's lock; waiting on it releases the lock, so
+                    // its other synchronized members can run meanwhile.
+                    Monitor.Wait(this, 1000);
                 }
                 else if (webProxyImpl == null)
                 {
@@ -334,6 +334,7 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies
         public override void RemoveWebProxy(IWebProxy webProxy)
         {
             base.RemoveWebProxy(webProxy);
+            this.lastSuccessfullyUsed.Remove((WebProxyImpl)webProxy);
             this.Persist();
         }
 
@@ -429,6 +430,7 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies
                 foreach (IWebProxy missingWebProxy in missingProxies)
                 {
                     base.RemoveWebProxy(missingWebProxy);
+                    this.lastSuccessfullyUsed.Remove((WebProxyImpl)missingWebProxy);
                 }
 
                 // ... and add the not yet known :)

@@ -28,12 +28,12 @@ namespace Draridex.AlsaliaDownloader.Services.Network.WhoIsResponseReaders
             foreach (var item in lines.Where(x => !x.TrimStart().StartsWith(this.Comment)))
             {
                 // Splits on every ':'. Only the second part is used, cut at the first comment
-                // marker.
+                // marker and trimmed, so an empty value or one holding only a comment gives "".
                 var infoPair = item.Split(':').Select(x => x.Trim()).ToArray();
                 if (infoPair.Length >= 2)
                 {
                     var left = infoPair.ElementAt(0);
-                    var right = infoPair.ElementAtOrDefault(1).Split(new[] { this.Comment }, System.StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+                    var right = infoPair.ElementAtOrDefault(1).Split(new[] { this.Comment }, System.StringSplitOptions.None).First().Trim();
                     // Keys match case-insensitively. A later line with the same key overwrites the
                     // earlier value.
                     switch (left.ToLower())
