@@ -72,7 +72,7 @@ namespace Draridex.AlsaliaDownloader.Services
         /// <summary>
         /// Non-public readable properties are written as well. A list becomes one "Item" element
         /// per entry, each filled from that entry's runtime type. Any other value is written with
-        /// ToString, and a null value leaves an empty element.
+        /// ToString, and a null value, a null list too, leaves an empty element.
         /// </summary>
         private static void Fill(Type elementType, object data, XElement into)
         {
@@ -88,7 +88,7 @@ namespace Draridex.AlsaliaDownloader.Services
             foreach (var element in elements)
             {
                 XElement propNode = new XElement(XName.Get(element.Property.Name));
-                if (IsArray(element.Property))
+                if (IsArray(element.Property) && element.Value != null)
                 {
                     foreach (var item in element.Value as System.Collections.IEnumerable)
                     {
