@@ -160,7 +160,7 @@ namespace Draridex.AlsaliaDownloader.Business
         {
             using (var re = new MemoryStream(data))
             using (var inputImage = System.Drawing.Image.FromStream(re))
-            using (var thumb = inputImage.GetThumbnailImage(30, (inputImage.Height / (inputImage.Width / 30)), null, IntPtr.Zero))
+            using (var thumb = inputImage.GetThumbnailImage(30, inputImage.Height * 30 / inputImage.Width, null, IntPtr.Zero))
             using (var data2 = new MemoryStream())
             {
                 var thumbNailEntry = this.transientStorage.GetAnonymousEntry();
@@ -250,8 +250,8 @@ namespace Draridex.AlsaliaDownloader.Business
 
         /// <summary>
         /// Returns false for empty data, a width mismatch or any exception. The full image is
-        /// stored before the thumbnail, and State becomes Downloaded only after both.
-        /// Dictionary.Add throws on a width already present.
+        /// stored before the thumbnail, and State becomes Downloaded only after both. A retry
+        /// replaces a full image stored by an attempt that failed afterwards.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
         private bool OnPageImageComplete(int width, byte[] data)
@@ -271,7 +271,7 @@ namespace Draridex.AlsaliaDownloader.Business
                 var pageEntry = this.transientStorage.GetAnonymousEntry();
                 pageEntry.SetData(data);
 
-                this.images.Add(width, pageEntry);
+                this.images[width] = pageEntry;
 
                 this.MakeThumbnail(data);
 

@@ -41,19 +41,15 @@ namespace Draridex.AlsaliaDownloader.Presentation.Converters
                 {
                     case NotifyCollectionChangedAction.Add:
                         e.NewItems.OfType<object>()
-                        .Reverse()
                         .ToList()
                         .ForEach(x => list.Add(New(x)));
                         break;
                     case NotifyCollectionChangedAction.Reset:
+                        // A reset carries no items, so the wrappers are rebuilt from the source.
                         list.Clear();
-                        if (e.NewItems != null)
-                        {
-                            e.NewItems.OfType<object>()
-                            .Reverse()
-                            .ToList()
-                            .ForEach(x => list.Add(New(x)));
-                        }
+                        originalListAsIEnumerable.OfType<object>()
+                        .ToList()
+                        .ForEach(x => list.Add(New(x)));
                         break;
                 }
             };

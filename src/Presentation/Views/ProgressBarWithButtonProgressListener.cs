@@ -82,10 +82,10 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
                 () =>
                 {
                     this.pauseButton.IsEnabled = false;
+                    // After this, clicks no longer raise PauseRequest. The handler is removed on
+                    // the button's own thread, as every other change to it.
+                    this.pauseButton.Click -= this.pauseClickHandler;
                 }));
-
-            // After this, clicks no longer raise PauseRequest.
-            pauseButton.Click -= this.pauseClickHandler;
         }
 
         void _OnPauseRequest()

@@ -22,9 +22,10 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views.Controls
 		public DetailedButton ()
 		{
 			this.InitializeComponent ();
-			// Binding to itself lets the inner button's Header, Command and CommandParameter
-			// bindings in the XAML resolve against this control's own properties.
-			this.DataContext = this;
+			// Only the inner button binds to this control, so its Header, Command and
+			// CommandParameter bindings in the XAML resolve against this control's own properties,
+			// while a hosting screen's bindings on this control keep the inherited DataContext.
+			this.defaultButton.DataContext = this;
 		}
 
 		public string Header

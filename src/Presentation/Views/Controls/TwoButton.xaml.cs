@@ -17,11 +17,10 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views.Controls
         public TwoButton() : base()
         {
             this.InitializeComponent();
-            // The control is its own DataContext, so the bindings in its XAML resolve against
-            // Header, Command and CommandParameter. Any binding a consumer sets on this control
-            // without an explicit source also resolves against the control itself, not against the
-            // parent's data.
-            this.DataContext = this;
+            // Only the inner button takes the control as its DataContext, so the bindings in its
+            // XAML resolve against Header, Command and CommandParameter, while a binding a consumer
+            // sets on this control without an explicit source resolves against the parent's data.
+            this.defaultButton.DataContext = this;
         }
         #endregion
 
