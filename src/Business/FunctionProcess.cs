@@ -10,7 +10,7 @@ namespace Draridex.AlsaliaDownloader.Business
         public event EventHandler<ProcessCompletedEventArgs<T>> Completed;
         #endregion
 
-        #region Contructors
+        #region Constructors
         public FunctionProcess(Func<ITaskListener, T> action)
         {
             this.action = action;

@@ -158,15 +158,15 @@ namespace Draridex.AlsaliaDownloader.Business
         /// </summary>
         private void MakeThumbnail(byte[] data)
         {
-            using (var re = new MemoryStream(data))
-            using (var inputImage = System.Drawing.Image.FromStream(re))
+            using (var inputStream = new MemoryStream(data))
+            using (var inputImage = System.Drawing.Image.FromStream(inputStream))
             using (var thumb = inputImage.GetThumbnailImage(30, inputImage.Height * 30 / inputImage.Width, null, IntPtr.Zero))
-            using (var data2 = new MemoryStream())
+            using (var thumbStream = new MemoryStream())
             {
                 var thumbNailEntry = this.transientStorage.GetAnonymousEntry();
 
-                thumb.Save(data2, ImageFormat.Gif);
-                thumbNailEntry.SetData(data2.ToArray());
+                thumb.Save(thumbStream, ImageFormat.Gif);
+                thumbNailEntry.SetData(thumbStream.ToArray());
 
                 this.images.Add(30, thumbNailEntry);
             }
@@ -189,7 +189,7 @@ namespace Draridex.AlsaliaDownloader.Business
 
         private static Uri GetPageLink(string bookCode, string pageCode, string signature, int width)
         {
-            return new Uri(String.Format("http://books.google.{0}/books?id={1}&pg={2}&img=1&zoom=3&sig={3}&w={4}", Constants.GetRandomCountry(), bookCode, pageCode, signature, width));
+            return new Uri(String.Format(Constants.PageLink, Constants.GetRandomCountry(), bookCode, pageCode, signature, width));
         }
 
         public override int GetHashCode()
@@ -207,8 +207,6 @@ namespace Draridex.AlsaliaDownloader.Business
         [MethodImpl(MethodImplOptions.Synchronized)]
         void ISerializable.GetObjectData(SerializationInfo info, StreamingContext context)
         {
-            var state = this.State;
-
             info.AddValue("storage", this.transientStorage);
             info.AddValue("images", this.images);
             info.AddValue("signature", this.signature);
@@ -217,7 +215,7 @@ namespace Draridex.AlsaliaDownloader.Business
 
             info.AddValue("id", this.Id);
             info.AddValue("title", this.Title);
-            info.AddValue("state", state);
+            info.AddValue("state", this.State);
             info.AddValue("flags", this.Flags);
         }
 

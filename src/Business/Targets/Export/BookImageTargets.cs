@@ -128,7 +128,7 @@ namespace Draridex.AlsaliaDownloader.Business.Targets.Export
         /// Returns a white image with the page's pixel size and format. The callback draws on it
         /// before saving. The source stream is disposed; the caller owns the returned MemoryStream.
         /// </summary>
-        private Stream CloneImageSize(IPage page, int size, Action<Graphics, Image> onProcessBankImage)
+        private Stream CloneImageSize(IPage page, int size, Action<Graphics, Image> onProcessBlankImage)
         {
             using (var inputStream = page.OpenImageStream(size))
             using (var inputImage = Image.FromStream(inputStream))
@@ -137,7 +137,7 @@ namespace Draridex.AlsaliaDownloader.Business.Targets.Export
             {
                 MemoryStream outputStream = new MemoryStream();
                 graphics.Clear(Color.White);
-                onProcessBankImage(graphics, clonedImage);
+                onProcessBlankImage(graphics, clonedImage);
                 // RawFormat keeps the source's encoding, so blank pages match the real ones.
                 clonedImage.Save(outputStream, inputImage.RawFormat);
                 // Rewinds the stream so readers start at the first byte.
