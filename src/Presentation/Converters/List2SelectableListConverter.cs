@@ -28,7 +28,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Converters
             // generic type. Otherwise the cast use or First() throws.
             var originalList = value as INotifyCollectionChanged;
             var originalListAsIEnumerable = value as IEnumerable;
-            var nestdType = value.GetType().GetGenericArguments().First();
+            var nestedType = value.GetType().GetGenericArguments().First();
             var data = originalListAsIEnumerable
             .OfType<object>()
             .Select(item => New(item));

@@ -77,7 +77,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
                 };
         }
 
-        public static void Execute(Action action, Func<double> progressProber, Func<double> maximumProbler, Action<double, double> notifier, Action onSuccess, Action<Exception> onFailure)
+        public static void Execute(Action action, Func<double> progressProber, Func<double> maximumProber, Action<double, double> notifier, Action onSuccess, Action<Exception> onFailure)
         {
             var failure = false;
             var actionEvent = new ManualResetEvent(false);
@@ -110,7 +110,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
                 }
             };
 
-            ThreadPool.QueueUserWorkItem(CreateProberAction(actionEvent, notifier, () => failure, progressProber, maximumProbler));
+            ThreadPool.QueueUserWorkItem(CreateProberAction(actionEvent, notifier, () => failure, progressProber, maximumProber));
             ThreadPool.QueueUserWorkItem(runRemoteCall);
         }
 

@@ -93,7 +93,6 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
                     ServiceFacade.WebProxyManager,
                     ServiceFacade.WebProxyTester))
                 .ToArray();
-            new XmlConfigurationRepository("config.xml");
             var configuration = ServiceFacade.ConfigurationProvider.GetConfiguration();
 
             this.dispatcher = dispatcher;
@@ -173,9 +172,9 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
             this.StopWork();
         }
 
-        private void OnCheckBookFailure(Exception reson)
+        private void OnCheckBookFailure(Exception reason)
         {
-            this.ProcessException("CheckBook", reson);
+            this.ProcessException("CheckBook", reason);
             this.CurrentBook = null;
             this.State = ModelState.None;
         }
@@ -191,7 +190,6 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
         {
             lock (this.configurationLock)
             {
-                new XmlConfigurationRepository(Path.Combine(Path.GetDirectoryName(this.GetType().Assembly.Location), "config.xml"));
                 var downloader = new DownloaderService(this.webDownloaders);
                 var specification = new DownloadSpecification();
                 var job = this.GetJobForBook(bookCode);
@@ -249,8 +247,8 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
 
         private void DownloadEntireBook(IProcess process, DownloaderService service, IProgressListener progressListener)
         {
-            var progress = new Func<double>(() => (double)this.CurrentBook.Informations.GetNumberOfDownloadedPages());
-            var maximizer = new Func<double>(() => (double)this.CurrentBook.Informations.GetTotalNumberOfDownloadablePages());
+            var progress = new Func<double>(() => this.CurrentBook.Informations.GetNumberOfDownloadedPages());
+            var maximizer = new Func<double>(() => this.CurrentBook.Informations.GetTotalNumberOfDownloadablePages());
 
             this.DownloadEntireBook(process,
                                     service,

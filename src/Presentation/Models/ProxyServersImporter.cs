@@ -25,8 +25,8 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
         {
             char[] charData = data.ToCharArray().Select(x => char.IsDigit(x) || x == ':' || x == '.' || char.IsWhiteSpace(x) ? x : ' ').ToArray();
             data = new string(charData);
-            var stringlyServers = data.Split(new[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Where(x => !string.IsNullOrEmpty(x)).ToArray();
-            foreach (var item in stringlyServers)
+            var servers = data.Split(new[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Where(x => !string.IsNullOrEmpty(x)).ToArray();
+            foreach (var item in servers)
             {
                 ushort portNumber = defaultPortNumber ?? 0;
                 bool correct = false;
@@ -34,18 +34,18 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
                 // Without a default port, a token needs exactly one ':'.
                 if (elements.Length == 2 || defaultPortNumber != null)
                 {
-                    var ipLists = elements.First().Split(new[] { '.' });
-                    if (ipLists.Length == 4)
+                    var ipParts = elements.First().Split(new[] { '.' });
+                    if (ipParts.Length == 4)
                     {
                         // The port must parse as a ushort (0 to 65535). When a default is given,
                         // it replaces any written port.
                         if (defaultPortNumber.HasValue || ushort.TryParse(elements[1], out portNumber))
                         {
-                            foreach (var ipItem in ipLists)
+                            foreach (var ipPart in ipParts)
                             {
                                 correct = true;
-                                byte validator;
-                                if (!byte.TryParse(ipItem, out validator))
+                                byte partValue;
+                                if (!byte.TryParse(ipPart, out partValue))
                                 {
                                     correct = false;
                                     break;

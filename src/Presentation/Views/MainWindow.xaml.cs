@@ -169,8 +169,8 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
     /// </summary>
     private void IsAnyPageToClear(object sender, CanExecuteRoutedEventArgs e)
     {
-      var array = e.Parameter as IEnumerable;
-      e.CanExecute = array != null && array
+      var items = e.Parameter as IEnumerable;
+      e.CanExecute = items != null && items
         .OfType<Converters.ISelectable>()
         .Select(x => (Business.IPage)x.Data)
         .Any(x => x.CanBeCleared());
@@ -178,10 +178,10 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
 
     private void HasAnyDownloadablePageSelected(object sender, CanExecuteRoutedEventArgs e)
     {
-      var array = e.Parameter as IEnumerable;
+      var items = e.Parameter as IEnumerable;
       e.CanExecute = model != null
         && !model.IsWorking()
-        && array != null && array
+        && items != null && items
         .OfType<Converters.ISelectable>()
         .Where(x => x.IsSelected)
         .Select(x => (Business.IPage)x.Data)
@@ -191,10 +191,10 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
 
     private void IsAnyDownloadablePage(object sender, CanExecuteRoutedEventArgs e)
     {
-      var array = e.Parameter as IEnumerable;
+      var items = e.Parameter as IEnumerable;
       e.CanExecute = model != null
         && !model.IsWorking()
-        && array != null && array
+        && items != null && items
           .OfType<Converters.ISelectable>()
           .Select(x => (Business.IPage)x.Data)
           .Where(x => x.State != Business.PageState.Downloaded)
@@ -203,10 +203,10 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
 
     private void IsAnyRedownloadablePage(object sender, CanExecuteRoutedEventArgs e)
     {
-      var array = e.Parameter as IEnumerable;
+      var items = e.Parameter as IEnumerable;
       e.CanExecute = model != null
         && !model.IsWorking()
-        && array != null && array
+        && items != null && items
         .OfType<Converters.ISelectable>()
         .Select(x => (Business.IPage)x.Data)
         .Where(x => x.State == Business.PageState.Downloaded)
@@ -218,8 +218,8 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
     /// </summary>
     private void OnClearPages(object sender, ExecutedRoutedEventArgs e)
     {
-      var array = e.Parameter as IEnumerable;
-      var pages = array
+      var items = e.Parameter as IEnumerable;
+      var pages = items
         .OfType<Converters.ISelectable>()
         .Select(x => (Business.IPage)x.Data)
         .ToList();
@@ -231,8 +231,8 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
 
     private void OnDownloadPages(object sender, ExecutedRoutedEventArgs e)
     {
-      var array = e.Parameter as IEnumerable;
-      var selected = array
+      var items = e.Parameter as IEnumerable;
+      var selected = items
         .OfType<Converters.ISelectable>()
         .Select(x => (Business.IPage)x.Data)
         .Where(x => x.State != Business.PageState.Downloaded)
@@ -243,8 +243,8 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
 
     private void OnRedownloadPages(object sender, ExecutedRoutedEventArgs e)
     {
-      var array = e.Parameter as IEnumerable;
-      var selected = array
+      var items = e.Parameter as IEnumerable;
+      var selected = items
         .OfType<Converters.ISelectable>()
         .Select(x => (Business.IPage)x.Data)
         .Where(x => x.State == Business.PageState.Downloaded)
@@ -260,8 +260,8 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
 
     private void OnDownloadSelectedPages(object sender, ExecutedRoutedEventArgs e)
     {
-      var array = e.Parameter as IEnumerable;
-      var selected = array
+      var items = e.Parameter as IEnumerable;
+      var selected = items
         .OfType<Converters.ISelectable>()
         .Where(x => x.IsSelected)
         .Select(x => (Business.IPage)x.Data)
@@ -283,10 +283,10 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
         Owner = this,
       };
 
-      var array = e.Parameter as IEnumerable;
+      var items = e.Parameter as IEnumerable;
       // The selection is captured before the dialog opens. The dialog only changes the job
       // settings for the code.
-      var selected = array
+      var selected = items
         .OfType<Converters.ISelectable>()
         .Where(x => x.IsSelected)
         .Select(x => (Business.IPage)x.Data)
@@ -302,16 +302,16 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
 
     private void OnCanOpenPage(object sender, CanExecuteRoutedEventArgs e)
     {
-      var array = e.Parameter as IEnumerable;
+      var items = e.Parameter as IEnumerable;
       // All returns true on an empty sequence, so an empty list enables this command.
-      e.CanExecute = array != null
-        && array.OfType<Converters.ISelectable>().Select(x => (Business.IPage)x.Data).All(x => x.State == Business.PageState.Downloaded);
+      e.CanExecute = items != null
+        && items.OfType<Converters.ISelectable>().Select(x => (Business.IPage)x.Data).All(x => x.State == Business.PageState.Downloaded);
     }
 
     private void OnOpenPage(object sender, ExecutedRoutedEventArgs e)
     {
-      var array = e.Parameter as IEnumerable;
-      var pages = array
+      var items = e.Parameter as IEnumerable;
+      var pages = items
         .OfType<Converters.ISelectable>()
         .Select(x => (Business.IPage)x.Data)
         .ToList();
@@ -410,7 +410,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
 
     private void OnDoActionWithSelection(object sender, ExecutedRoutedEventArgs e) {
       var selectedPages = this.pages.Items.OfType<Converters.ISelectable>().Where(x => x.IsSelected).Select(x => (Business.IPage)x.Data).ToArray();
-      this.model.SavePages(this, new ProgressBarWithButtonProgressListener(this.progressBar, this.progressPauser), selectedPages.ToArray());
+      this.model.SavePages(this, new ProgressBarWithButtonProgressListener(this.progressBar, this.progressPauser), selectedPages);
     }
 
     /// <summary>

@@ -34,7 +34,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
 
             // The delegate is kept in a field so that SetComplete can unsubscribe the same
             // instance.
-            this.pauseClickHandler = (object s, RoutedEventArgs e) => { this._OnPauseRequest(); };
+            this.pauseClickHandler = (object s, RoutedEventArgs e) => { this.OnPauseClick(); };
             pauseButton.Click += this.pauseClickHandler;
         }
 
@@ -88,7 +88,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Views
                 }));
         }
 
-        void _OnPauseRequest()
+        void OnPauseClick()
         {
             // Each request disables the button again, and only another SetPausable call re-enables
             // it.
