@@ -28,8 +28,8 @@ namespace Draridex.AlsaliaDownloader.Aspects
             // NotifyPropertyChangedImplementation; any other target throws InvalidCastException
             // here.
             global::PostSharp.Laos.IComposed<global::System.ComponentModel.INotifyPropertyChanged> instance = (global::PostSharp.Laos.IComposed<global::System.ComponentModel.INotifyPropertyChanged>)((global::PostSharp.Laos.InstanceBoundLaosEventArgs)eventArgs).Instance;
-            global::Draridex.AlsaliaDownloader.Aspects.NotifyPropertyChangedImplementation comp = (global::Draridex.AlsaliaDownloader.Aspects.NotifyPropertyChangedImplementation)(object)instance.GetImplementation(((global::PostSharp.Laos.InstanceBoundLaosEventArgs)eventArgs).InstanceCredentials);
-            comp.RaisePropertyChanged(m_propertyName);
+            global::Draridex.AlsaliaDownloader.Aspects.NotifyPropertyChangedImplementation implementation = (global::Draridex.AlsaliaDownloader.Aspects.NotifyPropertyChangedImplementation)instance.GetImplementation(((global::PostSharp.Laos.InstanceBoundLaosEventArgs)eventArgs).InstanceCredentials);
+            implementation.RaisePropertyChanged(m_propertyName);
         }
     }
 

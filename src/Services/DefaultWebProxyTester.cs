@@ -51,7 +51,7 @@ namespace Draridex.AlsaliaDownloader.Services
                 var request = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(@"http://www.google.com/intl/en_com/images/logo_plain.png");
                 var result = WebProxyTestResult.None;
 
-                request.Proxy = new System.Net.WebProxy(webProxy.Address, (int)webProxy.Port);
+                request.Proxy = new System.Net.WebProxy(webProxy.Address, webProxy.Port);
                 // Allows 60 s to get the response. Each body read gets a tenth of that: 6 s.
                 request.Timeout = 60 * 1000;
 
@@ -74,7 +74,7 @@ namespace Draridex.AlsaliaDownloader.Services
 
                 // FastResponse is added for any outcome under 5 s, including the WebException
                 // branches.
-                return result |= GetDurationResult(startTime);
+                return result | GetDurationResult(startTime);
             }
             catch (System.Net.WebException exception)
             {

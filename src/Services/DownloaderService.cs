@@ -136,14 +136,13 @@ namespace Draridex.AlsaliaDownloader.Services
             ITaskListener listener)
         {
             var repository = new List<Uri>();
-            var lastHighPriorityRepository = new List<Uri>();
-            // Despite the name, this only marks the first pass.
-            var isGroupedByHost = true;
+            var lowerPriorityRepository = new List<Uri>();
+            var isFirstPass = true;
             var closing = false;
             while (true)
             {
                 var currentItems = CalculateNeededData(
-                    context, target, listener, repository, lastHighPriorityRepository, closing);
+                    context, target, listener, repository, lowerPriorityRepository, closing);
                 if (currentItems == null)
                 {
                     // The context has been drained; the next pass runs with closing set, so an
@@ -165,11 +164,10 @@ namespace Draridex.AlsaliaDownloader.Services
                     lock (repository)
                     {
                         repository.Add(currentItem.Link);
-                        // Only non-high-priority links are recorded here, and this list is never
-                        // pruned; only its overlap with repository is used.
+                        // This list is never pruned; only its overlap with repository is used.
                         if (currentItem.Priority != Priority.High)
                         {
-                            lastHighPriorityRepository.Add(currentItem.Link);
+                            lowerPriorityRepository.Add(currentItem.Link);
                         }
                     }
                     context.Queue(() =>
@@ -184,10 +182,10 @@ namespace Draridex.AlsaliaDownloader.Services
                         });
                 }
 
-                if (isGroupedByHost)
+                if (isFirstPass)
                 {
                     yield return 1;
-                    isGroupedByHost = false;
+                    isFirstPass = false;
                 }
                 else
                 {
@@ -240,7 +238,7 @@ namespace Draridex.AlsaliaDownloader.Services
 
             // A pause breaks the context and returns an empty array, which ends GetData.
             if (listener.WasPauseRequest()) context.Break();
-            return needed.Any() && !listener.WasPauseRequest() ? needed.ToArray() : new IDownloadElement[0];
+            return needed.Any() && !listener.WasPauseRequest() ? needed : new IDownloadElement[0];
         }
 
         private IWebDownloader AcquireDownloader()
@@ -406,7 +404,7 @@ namespace Draridex.AlsaliaDownloader.Services
             // Chunks are read into separate buffers and joined once the total length is known.
             const int BufferSize = 1024 * 10;
             var bytes = new List<byte[]>();
-            var readed = new List<int>();
+            var readCounts = new List<int>();
             // Disposing the BufferedStream also closes the stream passed in.
             using (var input = new BufferedStream(stream, BufferSize))
             {
@@ -420,18 +418,18 @@ namespace Draridex.AlsaliaDownloader.Services
                     }
 
                     bytes.Add(buffer);
-                    readed.Add(count);
+                    readCounts.Add(count);
                 }
             }
 
-            var size = readed.Sum();
+            var size = readCounts.Sum();
             var data = new byte[size];
-            for (int i = 0; i < readed.Count; i++)
+            for (int i = 0; i < readCounts.Count; i++)
             {
                 // Chunk i starts at the sum of earlier counts: counts 10240, 10240, 300 give
                 // offsets 0, 10240, 20480 and 20780 bytes.
-                var sum = readed.Take(i).Sum();
-                var count = readed.Skip(i).Take(1).Sum();
+                var sum = readCounts.Take(i).Sum();
+                var count = readCounts.Skip(i).Take(1).Sum();
                 Array.Copy(bytes[i], 0, data, sum, count);
             }
 

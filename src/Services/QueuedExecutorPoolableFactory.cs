@@ -31,10 +31,10 @@ namespace Draridex.AlsaliaDownloader.Services
 		{
             // Each instance is handed out at most once: returned only grows, so once all are used
             // this yields null, which ValidateObject rejects.
-            var inst = this.instances.Except(this.returned).FirstOrDefault();
-            if (inst == null) return null;
-            this.returned = this.returned.Union(new[] { inst }).ToArray();
-            return inst;
+            var instance = this.instances.Except(this.returned).FirstOrDefault();
+            if (instance == null) return null;
+            this.returned = this.returned.Union(new[] { instance }).ToArray();
+            return instance;
 		}
 		void IPoolableObjectFactory.PassivateObject (object obj)
 		{
@@ -42,7 +42,7 @@ namespace Draridex.AlsaliaDownloader.Services
 		}
 		bool IPoolableObjectFactory.ValidateObject(object obj)
 		{
-            return !(obj == null);
+            return obj != null;
 		}
 		#endregion
 	}

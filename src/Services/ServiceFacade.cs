@@ -118,14 +118,14 @@ namespace Draridex.AlsaliaDownloader.Services
 
         /// <summary>
         /// The first call fixes the implementation for TService. Later calls return the cached
-        /// instance, whatever TImplemetation they name.
+        /// instance, whatever TImplementation they name.
         /// </summary>
-        private static TService GetService<TService, TImplemetation>()
-            where TImplemetation : class, TService, new()
+        private static TService GetService<TService, TImplementation>()
+            where TImplementation : class, TService, new()
         {
             if (!instances.ContainsKey(typeof(TService)))
             {
-                var service = new TImplemetation();
+                var service = new TImplementation();
                 instances.Add(typeof(TService), service);
             }
 

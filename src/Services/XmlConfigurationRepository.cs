@@ -120,49 +120,49 @@ namespace Draridex.AlsaliaDownloader.Services
             // The true argument lets a non-public parameterless constructor be used.
             var instance = Activator.CreateInstance(elementType, true);
 
-            foreach (var element1 in elements.Where(x => x.Element != null))
+            foreach (var propertyElement in elements.Where(x => x.Element != null))
             {
                 object value = null;
                 // Every child of a list element is parsed as one item, whatever its name. The
                 // stored list replaces the constructor's list rather than merging with it.
-                if (IsArray(element1.Property))
+                if (IsArray(propertyElement.Property))
                 {
-                    var arrayInstance = GetArrayInstance(element1.Property);
-                    foreach (var itemElement in element1.Element.Elements())
+                    var arrayInstance = GetArrayInstance(propertyElement.Property);
+                    foreach (var itemElement in propertyElement.Element.Elements())
                     {
-                        arrayInstance.Add(Parse(GetElementType(element1.Property), itemElement));
+                        arrayInstance.Add(Parse(GetElementType(propertyElement.Property), itemElement));
                     }
 
                     value = arrayInstance;
                 }
                 else
                 {
-                    var propertyType = element1.Property.PropertyType;
+                    var propertyType = propertyElement.Property.PropertyType;
                     if (propertyType.IsEnum)
                     {
                         // Enum.Parse here is case-sensitive and throws on a name that is not
                         // defined.
-                        value = Enum.Parse(propertyType, element1.Element.Value);
+                        value = Enum.Parse(propertyType, propertyElement.Element.Value);
                     }
-                    else if (propertyType.IsGenericType && string.IsNullOrEmpty(element1.Element.Value))
+                    else if (propertyType.IsGenericType && string.IsNullOrEmpty(propertyElement.Element.Value))
                     {
                         value = null;
                     }
                     else if (propertyType.IsGenericType)
                     {
                         value = Convert.ChangeType(
-                            element1.Element.Value,
+                            propertyElement.Element.Value,
                             propertyType.GetGenericArguments().First());
                     }
                     else
                     {
                         value = Convert.ChangeType(
-                            element1.Element.Value,
-                            element1.Property.PropertyType);
+                            propertyElement.Element.Value,
+                            propertyElement.Property.PropertyType);
                     }
                 }
 
-                element1.Property.SetValue(
+                propertyElement.Property.SetValue(
                     instance,
                     value,
                     null);

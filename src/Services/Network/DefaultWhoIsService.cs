@@ -22,7 +22,7 @@ namespace Draridex.AlsaliaDownloader.Services.Network
                 responseReader);
             // Each server starts with no successes. Dictionary.Add throws on a duplicate, so a
             // server can be registered only once.
-            this.serverShoots.Add(server, 0);
+            this.serverSuccesses.Add(server, 0);
         }
 
         #region IWhoIsService Members
@@ -63,7 +63,7 @@ namespace Draridex.AlsaliaDownloader.Services.Network
             // before the first probe is made.
             foreach (var entry in
                 from x in this.serverEntries
-                orderby this.serverShoots[x.Key] descending
+                orderby this.serverSuccesses[x.Key] descending
                 select x)
             {
                 this.OnHostLocationProbing(host, entry.Key);
@@ -90,7 +90,7 @@ namespace Draridex.AlsaliaDownloader.Services.Network
 
                     // Only a reply that yields a country code counts, so it decides the order of
                     // later lookups.
-                    this.serverShoots[entry.Key]++;
+                    this.serverSuccesses[entry.Key]++;
 
                     this.OnHostLocationProbed(
                         host,
@@ -108,7 +108,7 @@ namespace Draridex.AlsaliaDownloader.Services.Network
 
         private IDictionary<string, IWhoIsResponseReader> serverEntries =
             new Dictionary<string, IWhoIsResponseReader>();
-        private IDictionary<string, int> serverShoots =
+        private IDictionary<string, int> serverSuccesses =
             new Dictionary<string, int>();
     }
 }

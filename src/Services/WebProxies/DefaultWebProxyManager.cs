@@ -263,10 +263,9 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies
             // after successful check increase counter
             if (success && this.lastSuccessfullyUsed.ContainsKey(webProxyImpl))
             {
-                IDictionary<WebProxyImpl, int> lastSuccessfullyUsed = this.lastSuccessfullyUsed;
                 // The count starts at 1. After the fifth success it reaches 5 and stops being
                 // preferred. At 11 the entry is removed.
-                lastSuccessfullyUsed[webProxyImpl] = lastSuccessfullyUsed[webProxyImpl] + 1;
+                this.lastSuccessfullyUsed[webProxyImpl]++;
 
                 // remove if counter is too high
                 if (this.lastSuccessfullyUsed[webProxyImpl] > 10)

@@ -132,11 +132,9 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies {
             lock (webProxyImpl) {
                 DateTime? lastChecked = webProxyImpl.LastChecked;
                 if (lastChecked.HasValue) {
-                    lastChecked = webProxyImpl.LastChecked;
-                    DateTime dateTime = lastChecked.Value;
                     // A pass in the last fifteen minutes returns true without a new test and
                     // leaves Rank unchanged. ComplainAbout's MinValue always fails this check.
-                    if (dateTime.AddMinutes(15.0) >= DateTime.Now) {
+                    if (lastChecked.Value.AddMinutes(15.0) >= DateTime.Now) {
                         return true;
                     }
                 }
@@ -198,9 +196,8 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies {
 
         [MethodImpl(MethodImplOptions.Synchronized)]
         public virtual void RemoveWebProxy(IWebProxy webProxy) {
-            IEnumerable<XElement> existing = from wp in from wp in Document.Descendants(XName.Get("WebProxy"))
+            IEnumerable<XElement> existing = from wp in Document.Descendants(XName.Get("WebProxy"))
                                              where wp.Element(XName.Get("Address")).Value == webProxy.Address
-                                             select wp
                                              where wp.Element(XName.Get("Port")).Value == webProxy.Port.ToString()
                                              select wp;
             if (existing.Any()) {
@@ -213,11 +210,9 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies {
         [MethodImpl(MethodImplOptions.Synchronized)]
         public virtual void ComplainAbout(IWebProxy webProxy) {
             WebProxyImpl impl = (WebProxyImpl)webProxy;
-            DateTime? lastChecked = impl.LastChecked;
-            DateTime d = DateTime.MinValue;
             // It costs 15 if the proxy had a real check time. If LastChecked is already MinValue,
             // it costs 5, so repeat complaints before a new pass cost less.
-            if (!lastChecked.HasValue || !(lastChecked.GetValueOrDefault() == d)) {
+            if (impl.LastChecked != DateTime.MinValue) {
                 impl.Rank -= 15;
             } else {
                 impl.Rank -= 5;
@@ -256,9 +251,8 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies {
 
 
         protected void UpdateWebProxy(IWebProxy webProxy) {
-            IEnumerable<XElement> existing = from w in from w in Document.Descendants(XName.Get("WebProxy"))
+            IEnumerable<XElement> existing = from w in Document.Descendants(XName.Get("WebProxy"))
                                              where w.Element(XName.Get("Address")).Value == webProxy.Address
-                                             select w
                                              where w.Element(XName.Get("Port")).Value == webProxy.Port.ToString()
                                              select w;
             if (existing.Any()) {
