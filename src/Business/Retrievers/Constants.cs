@@ -9,7 +9,7 @@ namespace Draridex.AlsaliaDownloader.Business.Retrievers
 
         public const String CookieLink = "http://www.google.com";
 
-        private static readonly String[] Contries = new String[]
+        private static readonly String[] Countries = new String[]
         {
             "com",
         };
@@ -19,7 +19,7 @@ namespace Draridex.AlsaliaDownloader.Business.Retrievers
         /// </summary>
         public static String GetRandomCountry()
         {
-            return Contries.ElementAt(random.Next(Contries.Length - 1));
+            return Countries.ElementAt(random.Next(Countries.Length - 1));
         }
 
         /// <summary>

@@ -459,7 +459,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
 
         private void OnDataRetrieving(DataRetrievingEventArgs e)
         {
-            var message = FormatRetrivingLog(e.Request);
+            var message = FormatRetrievingLog(e.Request);
             this.eventLogger.LogInfo(message);
             this.dispatcher.BeginInvoke(new Action(() =>
             {
@@ -476,7 +476,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
 
         private void OnDataRetrieved(DataRetrievedEventArgs e)
         {
-            var message = FormatRetrivedLog(e.Request, e.AmountOfData, e.Proxy);
+            var message = FormatRetrievedLog(e.Request, e.AmountOfData, e.Proxy);
             lock (this)
             {
                 this.ReceivedBytes += e.AmountOfData;
@@ -580,7 +580,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
             }), new object[0]);
         }
 
-        private static String FormatRetrivingLog(Uri request)
+        private static String FormatRetrievingLog(Uri request)
         {
             return string.Format("{1} {2} Retriving data from '{0}'...",
                 request,
@@ -588,7 +588,7 @@ namespace Draridex.AlsaliaDownloader.Presentation.Models
                 Thread.CurrentThread.ManagedThreadId.ToString("00"));
         }
 
-        private static String FormatRetrivedLog(Uri request, long amount, String proxy)
+        private static String FormatRetrievedLog(Uri request, long amount, String proxy)
         {
             return string.Format(
                 "{3} {4} Retrived {0} bytes via proxy '{2}' from '{1}'.",

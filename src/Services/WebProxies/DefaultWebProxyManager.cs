@@ -60,7 +60,7 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies
         /// Holds the deadline until which a proxy is skipped. Entries stay after they expire and
         /// are overwritten by a new suppression.
         /// </summary>
-        private readonly IDictionary<IWebProxy, DateTime> supressions = new Dictionary<IWebProxy, DateTime>();
+        private readonly IDictionary<IWebProxy, DateTime> suppressions = new Dictionary<IWebProxy, DateTime>();
 
         public DefaultWebProxyManager(string filename)
         {
@@ -200,7 +200,7 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies
 
                 // .. unsupressed ...
                 // .. and rested for a while ...
-                webProxyImpl = candidates.Where(x => !IsSupressed(x)).Except(checkedProxies).Where(x => (DateTime.Now - x.LastUsed).TotalSeconds > 10).SelectMany(
+                webProxyImpl = candidates.Where(x => !IsSuppressed(x)).Except(checkedProxies).Where(x => (DateTime.Now - x.LastUsed).TotalSeconds > 10).SelectMany(
                     x =>
                     {
                         // add it multiple times, depending on the rank, because the times he has not been selected. This way the better rank is, the higher his chances to get selected.
@@ -350,15 +350,15 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies
             this.Persist();
         }
 
-        private bool IsSupressed(IWebProxy webProxy)
+        private bool IsSuppressed(IWebProxy webProxy)
         {
-            if (!this.supressions.ContainsKey(webProxy))
+            if (!this.suppressions.ContainsKey(webProxy))
             {
                 return false;
             }
 
             // The proxy counts as suppressed up to and including its deadline.
-            return this.supressions[webProxy] >= DateTime.Now;
+            return this.suppressions[webProxy] >= DateTime.Now;
         }
 
         /// <summary>
@@ -374,14 +374,14 @@ namespace Draridex.AlsaliaDownloader.Services.WebProxies
                 return;
             }
 
-            if (!this.supressions.ContainsKey(webProxy))
+            if (!this.suppressions.ContainsKey(webProxy))
             {
-                this.supressions.Add(webProxy, DateTime.Now);
+                this.suppressions.Add(webProxy, DateTime.Now);
             }
 
             // Each call replaces the deadline with now plus duration. A shorter duration shortens
             // an existing suppression, and zero or a negative duration lifts it.
-            this.supressions[webProxy] = DateTime.Now.Add(duration);
+            this.suppressions[webProxy] = DateTime.Now.Add(duration);
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace Draridex.AlsaliaDownloader.Services.Network.WhoIsResponseReaders
         private static readonly string[] Providers = new string[] { "RIPE", "APNIC" };
         private static readonly string[] BadNetNames = new string[] { "IANA-NETBLOCK", "CIDR-BLOCK", "ERX-NETBLOCK" };
 
-        const string ContryNode = "country";
+        const string CountryNode = "country";
         const string StatusNode = "status";
         const string OrgIdNode = "orgid";
         const string NetNameNode = "netname";
@@ -38,7 +38,7 @@ namespace Draridex.AlsaliaDownloader.Services.Network.WhoIsResponseReaders
                     // earlier value.
                     switch (left.ToLower())
                     {
-                        case ContryNode:
+                        case CountryNode:
                             result.CountryCode = right.ToUpper();
                             break;
                         case StatusNode:
